@@ -602,6 +602,16 @@ namespace GarvoNo
             Guard.Validate(videoPort.Enabled, "Selected input is disabled", onDebugErrorFromMember);
             Guard.Validate(videoPort.IsInput, "Selected input is not and input", onDebugErrorFromMember);
 
+            // Create storage controller if required
+            if (m_storageController == null)
+            {
+                m_storageController = new StorageController(m_dispatcherQueue);
+                RegisterDebugCallbacks(m_storageController);
+
+                // Connect to the storage
+                yield return new IterativeTask(() => m_storageController.Connect(UnitAddress, responseMsg));
+            }
+
             List<Sequence> allSequences = new List<Sequence>();
 
             // Get sequences within sequence protection bounds
