@@ -98,9 +98,9 @@ namespace VideoUnit
                         StartThread(() => Serve(client, name, handler));
                     }
                 }
-                catch (SocketException)
+                catch (Exception exception) when (exception is SocketException || exception is InvalidOperationException)
                 {
-                    // The listener was stopped
+                    // The listener was stopped, while waiting or before
                 }
             });
         }
@@ -126,7 +126,7 @@ namespace VideoUnit
                     }
                 }
             }
-            catch (IOException)
+            catch (Exception exception) when (exception is IOException || exception is SocketException)
             {
                 // The driver dropped the connection
             }
