@@ -208,13 +208,12 @@ namespace VideoUnit
 
         private string HandleVideo(VideoPortSettings port, Connection connection, Command command)
         {
-            string[] size = port.ImageSize.Split('x');
-            int width = int.Parse(size[0]);
-            int height = int.Parse(size[1]);
-
             switch (command.Name)
             {
                 case "GetParams":
+                    string[] size = port.ImageSize.Split('x');
+                    int width = int.Parse(size[0]);
+                    int height = int.Parse(size[1]);
                     string header = string.Format(
                         "<biSize>40</biSize><biWidth>{0}</biWidth><biHeight>{1}</biHeight><biPlanes>1</biPlanes>" +
                         "<biBitCount>24</biBitCount><biCompression>{2}</biCompression><biSizeImage>{3}</biSizeImage>" +
@@ -282,7 +281,7 @@ namespace VideoUnit
                         QueryReply("ProtectedLog", "ProtectedStartDate", "ProtectedEndDate", protections));
 
                 case "Protect":
-                    RecordingSettings range = new RecordingSettings { Port = source, Fps = command.Int("FPS"), Start = command.Time("Start"), End = command.Time("Stop") };
+                    RecordingSettings range = Range(source, command);
                     if (range.End <= range.Start)
                     {
                         throw new ArgumentException("The range ends before it starts");
@@ -294,7 +293,7 @@ namespace VideoUnit
                     return Log(connection.Name, "protected " + Describe(range), "OK Protected");
 
                 case "Unprotect":
-                    RecordingSettings bounds = new RecordingSettings { Port = source, Fps = command.Int("FPS"), Start = command.Time("Start"), End = command.Time("Stop") };
+                    RecordingSettings bounds = Range(source, command);
                     int removed;
                     lock (m_protections)
                     {
@@ -365,6 +364,14 @@ namespace VideoUnit
             }
             fields.Add(string.Format("{0}_{0}__size={1}", set, ranges.Count));
             return "OK " + string.Join(", ", fields);
+        }
+
+        /// <summary>
+        /// The range of a source at one fps that a protect or unprotect command names.
+        /// </summary>
+        private static RecordingSettings Range(string source, Command command)
+        {
+            return new RecordingSettings { Port = source, Fps = command.Int("FPS"), Start = command.Time("Start"), End = command.Time("Stop") };
         }
 
         private static string Describe(RecordingSettings range)
