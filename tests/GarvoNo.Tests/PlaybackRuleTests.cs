@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using GarvoNo.Sdk;
 using GarvoNo.Sdk.Playback;
 using Xunit;
@@ -91,6 +92,19 @@ namespace GarvoNo.Tests
             Assert.True(m_fileStreamManager.Seek(Start.AddSeconds(12.5)));
             Assert.Equal(Start.AddSeconds(14), m_fileStreamManager.GetFrame().Timestamp);
             Assert.False(m_fileStreamManager.Seek(Start.AddSeconds(25)));
+        }
+
+        [Fact]
+        public void SeekPastAnEmptyLastFileReturnsWithoutWaitingForMoreFiles()
+        {
+            m_fileStreamManager.AddFile(Segment(0, 3), 1);
+            m_fileStreamManager.AddFile(Segment(10, 0), 1);
+            m_fileStreamManager.Open();
+
+            Task<bool> seek = Task.Run(() => m_fileStreamManager.Seek(Start.AddSeconds(25)));
+
+            Assert.True(seek.Wait(TimeSpan.FromSeconds(5)), "Seek blocked waiting for a file");
+            Assert.False(seek.Result);
         }
 
         private static Sequence Span(int startMinute, int endMinute, bool isProtected)

@@ -239,9 +239,7 @@ namespace GarvoNo.Sdk.Playback
                 OpenNextFile(waitForNextFile);
                 if (m_fileReader != null)
                 {
-                    // Recursion uses the default waitForNextFile = true, so from here on it can
-                    // block even if the caller passed false.
-                    return GetFrame();
+                    return GetFrame(waitForNextFile);
                 }
 
                 return null;
@@ -260,7 +258,7 @@ namespace GarvoNo.Sdk.Playback
                 OpenNextFile(waitForNextFile);
                 if (m_fileReader != null)
                 {
-                    return GetFrame();
+                    return GetFrame(waitForNextFile);
                 }
 
                 return null;
