@@ -45,7 +45,7 @@ namespace GarvoNo
             if (m_isDisposed) return;
             try
             {
-                FireOnDebugInfo(message);
+                FireOnDebugInfo("{0}", message);
             }
             catch (Exception ex)
             {
@@ -61,7 +61,7 @@ namespace GarvoNo
             if (m_isDisposed) return;
             try
             {
-                FireOnDebugWarning(message);
+                FireOnDebugWarning("{0}", message);
             }
             catch (Exception ex)
             {
@@ -77,7 +77,7 @@ namespace GarvoNo
             if (m_isDisposed) return;
             try
             {
-                FireOnDebugError(message);
+                FireOnDebugError("{0}", message);
             }
             catch (Exception ex)
             {

@@ -255,11 +255,14 @@ namespace GarvoNo
             Guard.Validate(videoPort.Enabled, "Selected input is disabled", onDebugErrorFromMember);
             Guard.Validate(videoPort.IsInput, "Selected input is not and input", onDebugErrorFromMember);
 
-            // Create storage controller if required
-            if (m_storageController == null)
+            // Create storage controller if required, and connect it if it is not connected
+            if (m_storageController == null || m_storageController.IsConnected == false)
             {
-                m_storageController = new StorageController(m_dispatcherQueue);
-                RegisterDebugCallbacks(m_storageController);
+                if (m_storageController == null)
+                {
+                    m_storageController = new StorageController(m_dispatcherQueue);
+                    RegisterDebugCallbacks(m_storageController);
+                }
 
                 // Connect to the storage
                 yield return new IterativeTask(() => m_storageController.Connect(UnitAddress, responseMsg));
@@ -291,7 +294,7 @@ namespace GarvoNo
         public void Ping()
         {
             FireOnDebugInfo("Pinging video equipement at {0}", UnitAddress);
-            Guard.Validate(IsConnected, "Not connected to the unit", onDebugErrorFromMember);
+            Guard.Validate(!string.IsNullOrEmpty(UnitAddress), "Not connected to the unit", onDebugErrorFromMember);
 
             if (VideoEquipementController.IsConnected == false)
             {
@@ -338,10 +341,10 @@ namespace GarvoNo
                             )
                     );
 
+                videoPort.LiveVideoController.Disconnect();
                 if (responseMsg.IsOk())
                 {
                     FireOnDebugInfo("Stream setup on video input #{0}", inputId);
-                    videoPort.LiveVideoController.Disconnect();
                     responseCallback(bmpHeader);
                 }
             }
@@ -384,11 +387,14 @@ namespace GarvoNo
             Guard.Validate(videoPort.Enabled, "Selected input is disabled", onDebugErrorFromMember);
             Guard.Validate(videoPort.IsInput, "Selected input is not and input", onDebugErrorFromMember);
 
-            // Create storage controller if required
-            if (m_storageController == null)
+            // Create storage controller if required, and connect it if it is not connected
+            if (m_storageController == null || m_storageController.IsConnected == false)
             {
-                m_storageController = new StorageController(m_dispatcherQueue);
-                RegisterDebugCallbacks(m_storageController);
+                if (m_storageController == null)
+                {
+                    m_storageController = new StorageController(m_dispatcherQueue);
+                    RegisterDebugCallbacks(m_storageController);
+                }
                 
                 // Connect to the storage
                 yield return new IterativeTask(() => m_storageController.Connect(UnitAddress, responseMsg));
@@ -463,11 +469,14 @@ namespace GarvoNo
             Guard.Validate(videoPort.Enabled, "Selected input is disabled", onDebugErrorFromMember);
             Guard.Validate(videoPort.IsInput, "Selected input is not and input", onDebugErrorFromMember);
 
-            // Create storage controller if required
-            if (m_storageController == null)
+            // Create storage controller if required, and connect it if it is not connected
+            if (m_storageController == null || m_storageController.IsConnected == false)
             {
-                m_storageController = new StorageController(m_dispatcherQueue);
-                RegisterDebugCallbacks(m_storageController);
+                if (m_storageController == null)
+                {
+                    m_storageController = new StorageController(m_dispatcherQueue);
+                    RegisterDebugCallbacks(m_storageController);
+                }
 
                 // Connect to the storage
                 yield return new IterativeTask(() => m_storageController.Connect(UnitAddress, responseMsg));
@@ -602,11 +611,14 @@ namespace GarvoNo
             Guard.Validate(videoPort.Enabled, "Selected input is disabled", onDebugErrorFromMember);
             Guard.Validate(videoPort.IsInput, "Selected input is not and input", onDebugErrorFromMember);
 
-            // Create storage controller if required
-            if (m_storageController == null)
+            // Create storage controller if required, and connect it if it is not connected
+            if (m_storageController == null || m_storageController.IsConnected == false)
             {
-                m_storageController = new StorageController(m_dispatcherQueue);
-                RegisterDebugCallbacks(m_storageController);
+                if (m_storageController == null)
+                {
+                    m_storageController = new StorageController(m_dispatcherQueue);
+                    RegisterDebugCallbacks(m_storageController);
+                }
 
                 // Connect to the storage
                 yield return new IterativeTask(() => m_storageController.Connect(UnitAddress, responseMsg));
@@ -769,7 +781,7 @@ namespace GarvoNo
                 var keyValue = item.Split('=');
 
                 // Get key
-                if (keyValue.Length != 2) return;
+                if (keyValue.Length != 2) continue;
 
                 var key = keyValue[0];
 
@@ -800,7 +812,7 @@ namespace GarvoNo
                 var keyValue = item.Split('=');
 
                 // Get key
-                if (keyValue.Length != 2) break;
+                if (keyValue.Length != 2) continue;
 
                 var key = keyValue[0];
                 var value = keyValue[1];

@@ -143,16 +143,18 @@ namespace GarvoNo.Sdk
     public void Start()
     {
       m_headerIndex = 0;
+      m_tempHeader = null;
       m_firstFrame = null;
       m_lastFrame = null;
     }
 
     /// <summary>
-    /// Does not clear a pending split header.
+    /// Also drops a pending split header.
     /// </summary>
     public void Stop()
     {
       m_headerIndex = 0;
+      m_tempHeader = null;
     }
 
     #endregion
@@ -180,6 +182,12 @@ namespace GarvoNo.Sdk
         // The frame data follows the completed header, so the next header begins after it.
         index += splitFrame.DataSize;
         m_tempHeader = null;
+      }
+
+      // The frame data may run past this buffer; the next header then lies in a later one.
+      if (index > bytesRead)
+      {
+        return index - bytesRead;
       }
 
       if (index + CaldaroFrameInfo.HeaderSize <= bytesRead)

@@ -35,6 +35,10 @@ namespace GarvoNo.Sdk
 
         private ManualResetEvent m_downloadInProgress = new ManualResetEvent(true);
 
+        // Set once the unit has closed the data connection of the current transfer, or it failed
+        private ManualResetEvent m_transferDone = new ManualResetEvent(true);
+        private bool m_transferFailed;
+
         private DispatcherQueue m_dispatcherQueue;
 
         public event EventHandler<DownloadCompleted> DownloadCompleted;
@@ -121,6 +125,7 @@ namespace GarvoNo.Sdk
             {
                 string localInputNameAndPath = string.Empty;
                 string guid;
+                bool downloaded = false;
                 try
                 {
                     guid = string.Format("{0}__{1}_{2}.wavelet", m_startTime.ToString("yyyyMMdd-hhmmss"), m_endTime.ToString("yyyyMMdd-hhmmss"), Guid.NewGuid());
@@ -134,8 +139,15 @@ namespace GarvoNo.Sdk
                     resultMsg.ResponseParams = new UnitDriverCommon.ResponseParams();
 
                     string result = null;
+                    m_transferFailed = false;
+                    m_transferDone.Reset();
                     Arbiter.ExecuteToCompletion(m_dispatcherQueue, new IterativeTask(() => m_storageController.RemoteCopy(InputName, m_startTime, m_endTime, Fps, Port, (s) => result = s, resultMsg)));
                     Response.Validate(result, "Could not seek sequence at the specified time.");
+
+                    // The unit may answer before its data is all taken in, so the file is closed
+                    // only once the data connection has ended
+                    m_transferDone.WaitOne();
+                    downloaded = !m_transferFailed;
                 }
                 catch (Exception ex)
                 {
@@ -157,7 +169,8 @@ namespace GarvoNo.Sdk
                 
                 DownloadStarted = false;
                 var handler = DownloadCompleted;
-                if (null != handler)
+                // A failed download is not handed on
+                if (null != handler && downloaded)
                 {
                     handler(this, new DownloadCompleted(file, m_sequenceId, m_downloadId));
                 }
@@ -179,10 +192,18 @@ namespace GarvoNo.Sdk
                     m_fileStream.Write(m_payloadBuffer, 0, count);
                     socket.BeginReceive(m_payloadBuffer, 0, m_payloadBuffer.Length, System.Net.Sockets.SocketFlags.None, OnReceiveCompleted, socket);
                 }
+                else
+                {
+                    socket.Close();
+                    m_transferDone.Set();
+                }
             }
             catch (Exception ex)
             {
                 FireOnDebugError("Error on socket async operation.  {0}", ex.ToString());
+                m_transferFailed = true;
+                ((Socket)ar.AsyncState).Close();
+                m_transferDone.Set();
             }
         }
 
@@ -231,7 +252,7 @@ namespace GarvoNo.Sdk
             m_endTime = endTime;
             m_sequenceId = sequenceId;
             m_downloadId = downloadId;
-            m_stopwatch.Start();
+            m_stopwatch.Restart();
             m_downloadInProgress.Reset();
             ThreadPool.QueueUserWorkItem(OnStartTransfer, this);
         }

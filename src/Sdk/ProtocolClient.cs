@@ -217,8 +217,9 @@ namespace GarvoNo.Sdk
             StopTimer();
 
             // The TcpClient object is kept after closing, and IsConnected then reports false.
-            // Connect replaces it with a new one.
-            if (m_tcpClient != null && m_tcpClient.Connected)
+            // Connect replaces it with a new one. One that lost or never made its connection is
+            // closed too.
+            if (m_tcpClient != null)
                 m_tcpClient.Close();
 
             FireOnDebugInfo("{0} - Session disconnected", Name);
@@ -268,7 +269,8 @@ namespace GarvoNo.Sdk
                     List<byte> bytes = null;
                     int totalBytesRead = bytesRead;
                     // We need t recieve all the bytes, even if next packet will be empty but available
-                    if (bytesRead == ReceptionBufferSize)
+                    // A reply that just fills the buffer has nothing more available
+                    if (bytesRead == ReceptionBufferSize && stream.DataAvailable)
                     {
                         bytes = new List<byte>();
                         // Copies the first full buffer before the loop, because later reads use
@@ -302,7 +304,7 @@ namespace GarvoNo.Sdk
                             bytes.AddRange(buffer.Take(bytesRead));
                             totalBytesRead += bytesRead;
                         }
-                        while (bytesRead == ReceptionBufferSize);
+                        while (bytesRead == ReceptionBufferSize && stream.DataAvailable);
                     }
 
                     var info = bytes == null ? m_receptionBuffer : bytes.ToArray();

@@ -19,7 +19,8 @@ namespace GarvoNo.Sdk
             RawValue = connectionResult;
 
             m_baseIndex = connectionResult.IndexOf(' ');
-            string responseValue = connectionResult.Substring(0, m_baseIndex).Trim();
+            // A one-word reply is its status word alone.
+            string responseValue = (m_baseIndex < 0 ? connectionResult : connectionResult.Substring(0, m_baseIndex)).Trim();
             if (responseValue.ToUpper() != "OK")
             {
                 return;

@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using GarvoNo.Sdk;
 using GarvoNo.Sdk.Playback;
 using Xunit;
@@ -36,6 +40,29 @@ namespace GarvoNo.Tests
                 Assert.Throws<Exception>(() => unit.ParseVideoPortStats("OK nVideoPortCount=5, vpLabel[1]=\"A\""));
                 Assert.Throws<Exception>(() => unit.ParseNetworkAdapterInfos("OK networkAdapterCount=4, name[0]=\"LAN1\""));
             }
+            Assert.Throws<InvalidResponseException>(() => Response.Validate("BUSY", "Could not protect sequence for the specified time range."));
+        }
+
+        [Fact]
+        public void AReplyThatJustFillsTheReceptionBufferEndsThere()
+        {
+            TcpListener unit = new TcpListener(IPAddress.Loopback, 0);
+            unit.Start();
+            using (ProtocolClient client = new ProtocolClient("Test", Host.Queue))
+            {
+                Assert.True(Host.Run(responseMsg => client.Connect(IPAddress.Loopback, ((IPEndPoint)unit.LocalEndpoint).Port, responseMsg, false, 2)).IsOk());
+                using (TcpClient peer = unit.AcceptTcpClient())
+                {
+                    byte[] reply = Encoding.ASCII.GetBytes("OK " + new string('x', 10237));
+                    peer.GetStream().Write(reply, 0, reply.Length);
+                    string received = null;
+
+                    Assert.True(Host.Run(responseMsg => client.SendReceiveCommand(Encoding.ASCII.GetBytes("GetParams\n"), s => received = s, responseMsg)).IsOk());
+
+                    Assert.Equal(10240, received.Length);
+                }
+            }
+            unit.Stop();
         }
 
         [Fact]
@@ -96,6 +123,44 @@ namespace GarvoNo.Tests
             BitConverter.GetBytes(-1).CopyTo(header, 12);
 
             Assert.Throws<ArgumentException>(() => CaldaroFrameInfo.GetFrameInfo(header));
+        }
+
+        [Fact]
+        public void TheStreamAnalyzerFollowsAHeaderSplitOverBuffersAndDropsItOnStopOrStart()
+        {
+            // A header split 10 and 14 bytes, its 100 data bytes running into a third buffer, then a header there
+            byte[] stream = Frame(1, 100).Concat(Frame(2, 0)).ToArray();
+            CaldaroStreamAnalyzer analyzer = new CaldaroStreamAnalyzer();
+            analyzer.Start();
+            analyzer.Analyze(stream.Take(10).ToArray(), 10);
+            analyzer.Analyze(stream.Skip(10).Take(100).ToArray(), 100);
+            analyzer.Analyze(stream.Skip(110).ToArray(), 38);
+
+            Assert.Equal(Host.Utc("2026-12-01T10:00:02Z"), analyzer.EndTime);
+
+            analyzer.Analyze(stream.Take(14).ToArray(), 14);
+            analyzer.Stop();
+            analyzer.Analyze(Frame(3, 0), 24);
+
+            Assert.Equal(Host.Utc("2026-12-01T10:00:03Z"), analyzer.EndTime);
+
+            analyzer.Analyze(stream.Take(14).ToArray(), 14);
+            analyzer.Start();
+            analyzer.Analyze(Frame(3, 0), 24);
+
+            Assert.Equal(Host.Utc("2026-12-01T10:00:03Z"), analyzer.StartTime);
+        }
+
+        /// <summary>
+        /// A frame stamped the given second after 10:00, with that sequence number.
+        /// </summary>
+        private static byte[] Frame(int second, int dataSize)
+        {
+            byte[] frame = new byte[CaldaroFrameInfo.HeaderSize + dataSize];
+            BitConverter.GetBytes(Converter.DateTimeToLong(Host.Utc("2026-12-01T10:00:00Z").AddSeconds(second))).CopyTo(frame, 0);
+            BitConverter.GetBytes(second).CopyTo(frame, 8);
+            BitConverter.GetBytes(dataSize).CopyTo(frame, 12);
+            return frame;
         }
     }
 }

@@ -1,12 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using GarvoNo.Sdk;
 using GarvoNo.Sdk.Playback;
 using UnitDriverBase;
 using UnitDriverCommon;
+using VideoUnit;
 using Xunit;
 
 namespace GarvoNo.Tests
@@ -43,6 +46,19 @@ namespace GarvoNo.Tests
                 Assert.Equal("00:1B:44:11:3A:B7", unit.MacAddress);
                 unit.Disconnect();
             }
+
+            // Traces of the unit's replies are passed on as they are, braces and all
+            UnitSettings settings = UnitSettings.Load(Path.Combine(AppContext.BaseDirectory, "videounit.json"));
+            settings.Model = "VX {4200}";
+            using (VideoUnitServer server = new VideoUnitServer(settings, IPAddress.Parse(Relay.Address), TextWriter.Null))
+            {
+                server.Start();
+                using (Unit unit = Host.Connect(Relay.Address))
+                {
+                    Assert.Equal("VX {4200}", unit.Capabilites.ModelName);
+                    unit.Disconnect();
+                }
+            }
         }
 
         [Fact]
@@ -70,6 +86,19 @@ namespace GarvoNo.Tests
 
                 Assert.Equal("Not connected to the unit", Assert.Throws<Exception>(() => unit.Ping()).Message);
             }
+
+            using (Relay relay = new Relay(4001))
+            using (Unit unit = Host.Connect(Relay.Address))
+            {
+                string reason = null;
+                unit.OnDisconnect += message => reason = message;
+
+                relay.Dispose();
+
+                Assert.True(SpinWait.SpinUntil(() => !unit.IsConnected, TimeSpan.FromSeconds(10)));
+                Assert.Equal("Unit unreachable", Assert.Throws<Exception>(() => unit.Ping()).Message);
+                Assert.Equal("Ping operation failed", reason);
+            }
         }
 
         [Fact]
@@ -81,12 +110,15 @@ namespace GarvoNo.Tests
 
                 Assert.True(Ptz(unit, CommandType.StartPanTilt, ParameterType.PanSpeed, "20", ParameterType.TiltSpeed, "10").IsOk());
                 Assert.True(Ptz(unit, CommandType.StartZoom, ParameterType.ZoomDirection, "wide", ParameterType.ZoomSpeed, "30").IsOk());
+                Assert.True(Ptz(unit, CommandType.StartZoom, ParameterType.ZoomDirection, "wide").IsOk());
+                Assert.True(Ptz(unit, CommandType.StartZoom, ParameterType.ZoomDirection, "tele").IsOk());
                 Assert.True(Ptz(unit, CommandType.StopPanTilt).IsOk());
                 Assert.True(Ptz(unit, CommandType.SetPreset, ParameterType.PanTiltPresetCurrentIndex, "4").IsOk());
                 Assert.True(Ptz(unit, CommandType.GotoPreset, ParameterType.PanTiltPresetCurrentIndex, "4").IsOk());
 
                 Assert.Equal(
-                    new[] { "PTZ 1: move pan=20 tilt=10 zoom=0", "PTZ 1: move pan=20 tilt=10 zoom=-30", "PTZ 1: move pan=0 tilt=0 zoom=-30", "PTZ 1: preset 4 stored", "PTZ 1: went to preset 4" },
+                    new[] { "PTZ 1: move pan=20 tilt=10 zoom=0", "PTZ 1: move pan=20 tilt=10 zoom=-30", "PTZ 1: move pan=20 tilt=10 zoom=-30",
+                        "PTZ 1: move pan=20 tilt=10 zoom=30", "PTZ 1: move pan=0 tilt=0 zoom=30", "PTZ 1: preset 4 stored", "PTZ 1: went to preset 4" },
                     m_unit.Log.Lines.Skip(logged).Where(line => line.StartsWith("PTZ 1: ") && !line.EndsWith("ping answered")));
                 Assert.Equal("PTZ command failed", Assert.Throws<Exception>(() => Ptz(unit, CommandType.GotoPreset, ParameterType.PanTiltPresetCurrentIndex, "77")).Message);
                 unit.Disconnect();
@@ -164,6 +196,22 @@ namespace GarvoNo.Tests
                 Assert.False(sequence.IsProtected);
                 unit.Disconnect();
             }
+
+            // Storage out of reach at first, then back
+            using (Relay system = new Relay(4001))
+            using (Unit unit = Host.Connect(Relay.Address))
+            {
+                List<ISequence> sequences = new List<ISequence>();
+
+                Assert.Equal(StatusCode.tcpError, Host.Run(responseMsg => unit.QuerySequences(2, Host.Utc("2026-12-01T11:00:00Z"), Host.Utc("2026-12-01T13:00:00Z"), sequences, responseMsg)).ResponseParams.StatusCode);
+                using (Relay storage = new Relay(11001))
+                {
+                    Assert.True(Host.Run(responseMsg => unit.QuerySequences(2, Host.Utc("2026-12-01T11:00:00Z"), Host.Utc("2026-12-01T13:00:00Z"), sequences, responseMsg)).IsOk());
+                }
+
+                Assert.Single(sequences);
+                unit.Disconnect();
+            }
         }
 
         [Fact]
@@ -234,6 +282,36 @@ namespace GarvoNo.Tests
                 }
                 unit.Disconnect();
             }
+        }
+
+        [Fact]
+        public void ASegmentIsHandedOnOnlyOnceAllOfItsDataArrived()
+        {
+            byte[] segment = new byte[100000];
+            string folder = Directory.CreateTempSubdirectory().FullName;
+            List<DownloadCompleted> completed = new List<DownloadCompleted>();
+            using (CopyingStorage storage = new CopyingStorage(
+                ("OK Copied", data => { Thread.Sleep(300); data.GetStream().Write(segment, 0, segment.Length); }),
+                ("OK Copied", data => { data.Client.Send(segment, 1000, SocketFlags.None); data.Client.Close(0); }),
+                ("ERROR Busy", null)))
+            using (DownloadManager download = new DownloadManager(folder, "Lobby", 25, 57500, Host.Queue))
+            {
+                download.DownloadCompleted += (sender, done) => { lock (completed) completed.Add(done); };
+                Assert.True(Host.Run(responseMsg => download.Init(Relay.Address, responseMsg)).IsOk());
+
+                // The data comes after the reply, then a reset cuts the next one short, then a copy fails
+                for (int id = 1; id <= 3; id++)
+                {
+                    download.Setup(Host.Utc("2026-12-01T10:00:00Z"), Host.Utc("2026-12-01T10:00:10Z"), 1, id);
+                    Assert.True(SpinWait.SpinUntil(() => !download.DownloadStarted, TimeSpan.FromSeconds(10)));
+                }
+                Thread.Sleep(300);
+
+                DownloadCompleted first = Assert.Single(completed);
+                Assert.Equal(1, first.DownloadId);
+                Assert.Equal(segment.Length, new FileInfo(first.File.Name).Length);
+            }
+            Directory.Delete(folder, true);
         }
 
         [Fact]

@@ -3,8 +3,11 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Ccr.Core;
 using UnitDriverBase;
 using UnitDriverCommon;
@@ -93,16 +96,99 @@ namespace GarvoNo.Tests
             return responseMsg;
         }
 
-        public static Unit Connect()
+        public static Unit Connect(string address = "127.0.0.1")
         {
             Unit unit = new Unit(Queue);
-            Assert.True(Run(responseMsg => unit.Connect("127.0.0.1", responseMsg)).IsOk());
+            Assert.True(Run(responseMsg => unit.Connect(address, responseMsg)).IsOk());
             return unit;
         }
 
         public static DateTime Utc(string time)
         {
             return DateTime.Parse(time, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
+        }
+    }
+
+    /// <summary>
+    /// Passes connections to one port of 127.0.0.2 on to the stand-in on 127.0.0.1; disposing it
+    /// drops them, as a lost network would.
+    /// </summary>
+    internal sealed class Relay : IDisposable
+    {
+        public const string Address = "127.0.0.2";
+
+        private readonly TcpListener m_listener;
+        private readonly List<TcpClient> m_clients = new List<TcpClient>();
+
+        public Relay(int port)
+        {
+            m_listener = new TcpListener(IPAddress.Parse(Address), port);
+            m_listener.Start();
+            Task.Run(() =>
+            {
+                while (true)
+                {
+                    TcpClient inbound = m_listener.AcceptTcpClient();
+                    TcpClient outbound = new TcpClient("127.0.0.1", port);
+                    lock (m_clients)
+                    {
+                        m_clients.Add(inbound);
+                        m_clients.Add(outbound);
+                    }
+                    inbound.GetStream().CopyToAsync(outbound.GetStream());
+                    outbound.GetStream().CopyToAsync(inbound.GetStream());
+                }
+            });
+        }
+
+        public void Dispose()
+        {
+            m_listener.Stop();
+            lock (m_clients)
+            {
+                m_clients.ForEach(client => client.Close());
+            }
+        }
+    }
+
+    /// <summary>
+    /// A storage port on 127.0.0.2 that answers its copies in the given order: the reply first,
+    /// then, if there is one, the data sent over a connection to the requester's port.
+    /// </summary>
+    internal sealed class CopyingStorage : IDisposable
+    {
+        private readonly TcpListener m_listener = new TcpListener(IPAddress.Parse(Relay.Address), 11001);
+
+        public CopyingStorage(params (string Reply, Action<TcpClient> Send)[] copies)
+        {
+            m_listener.Start();
+            Task.Run(() =>
+            {
+                using (TcpClient client = m_listener.AcceptTcpClient())
+                using (StreamReader reader = new StreamReader(client.GetStream(), Encoding.ASCII))
+                {
+                    int copy = 0;
+                    for (string line = reader.ReadLine(); line != null; line = reader.ReadLine())
+                    {
+                        bool isCopy = line.StartsWith("RemoteCopy");
+                        byte[] reply = Encoding.ASCII.GetBytes((isCopy ? copies[copy].Reply : "OK Pong") + "\n");
+                        client.GetStream().Write(reply, 0, reply.Length);
+                        if (isCopy && copies[copy].Send != null)
+                        {
+                            using (TcpClient data = new TcpClient("127.0.0.1", int.Parse(Regex.Match(line, "Port=(\\d+)").Groups[1].Value)))
+                            {
+                                copies[copy].Send(data);
+                            }
+                        }
+                        copy += isCopy ? 1 : 0;
+                    }
+                }
+            });
+        }
+
+        public void Dispose()
+        {
+            m_listener.Stop();
         }
     }
 }

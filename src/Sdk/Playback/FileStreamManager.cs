@@ -61,6 +61,8 @@ namespace GarvoNo.Sdk.Playback
                     {
                         m_fileReader.Dispose();
                     }
+
+                    m_waitForFile.Dispose();
                 }
 
                 m_isDisposed = true;

@@ -119,6 +119,8 @@ namespace GarvoNo.Sdk.Playback
                             }
                         }
                     }
+
+                    m_seekInProgress.Dispose();
                 }
 
                 m_isDisposed = true;

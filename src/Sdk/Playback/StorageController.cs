@@ -166,7 +166,9 @@ namespace GarvoNo.Sdk.Playback
     /// </summary>
     private static bool ExtractValues(string[] results, int resultIndex, out string key, out string value)
     {
-      string result = results[resultIndex];
+      // The last group may be cut short, so the trailing size entry and any index past it read as
+      // a malformed entry.
+      string result = resultIndex < results.Length - 1 ? results[resultIndex] : string.Empty;
       string[] c = result.Split('=');
       if (c.Length < 2)
       {
@@ -180,8 +182,8 @@ namespace GarvoNo.Sdk.Playback
     }
 
     /// <summary>
-    /// Drops the first space-delimited token (the status) and splits the rest on ", ". A reply with
-    /// no space throws, because IndexOf returns -1.
+    /// Drops the first space-delimited token (the status) and splits the rest on ", ". A bare "OK"
+    /// with no space throws, because IndexOf returns -1.
     /// </summary>
     private static bool IsResultValid(string resultString, out string[] settings)
     {

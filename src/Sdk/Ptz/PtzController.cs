@@ -393,12 +393,16 @@ namespace GarvoNo.Sdk.Ptz
                     paramZoomSpeed.TryGetIntValue(out m_zoomSpeed);
                 }
 
-                // "wide" sends the stored speed negated, for example 30 becomes -30. Any other
-                // direction value sends it unchanged. The negation applies to whatever is stored,
+                // "wide" sends the stored speed's magnitude negated, for example 30 becomes -30.
+                // Any other direction value sends the magnitude. Both apply to whatever is stored,
                 // even when no new ZoomSpeed was given.
                 if (paramZoomDirection.Value == "wide")
                 {
-                    m_zoomSpeed = -m_zoomSpeed;
+                    m_zoomSpeed = -Math.Abs(m_zoomSpeed);
+                }
+                else
+                {
+                    m_zoomSpeed = Math.Abs(m_zoomSpeed);
                 }
             }
 
