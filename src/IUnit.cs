@@ -42,7 +42,7 @@ namespace GarvoNo
 
         IEnumerator<ITask> ProtectSequence(int inputId, DateTime sequenceProtectionStart, DateTime sequenceProtectionEnd, ResponseMsg responseMsg);
 
-        IEnumerator<ITask> QuerySequences(int inputId, DateTime startDate, DateTime endData, List<ISequence> sequences, ResponseMsg responseMsg);
+        IEnumerator<ITask> QuerySequences(int inputId, DateTime startDate, DateTime endDate, List<ISequence> sequences, ResponseMsg responseMsg);
 
         IEnumerator<ITask> StartVideoInput(int inputId, string destinationIp, int destinationPort, ResponseMsg responseMsg);
 

@@ -457,7 +457,7 @@ namespace GarvoNo
         public IEnumerator<ITask> QuerySequences(
             int inputId,
             DateTime startDate,
-            DateTime endData,
+            DateTime endDate,
             List<ISequence> sequences,
             ResponseMsg responseMsg)
         {
@@ -491,7 +491,7 @@ namespace GarvoNo
                         m_storageController.GetSequences(
                             videoPort.Name,
                             startDate,
-                            endData,
+                            endDate,
                             allSequences,
                             responseMsg)
                     );
@@ -789,17 +789,17 @@ namespace GarvoNo
                 if (key.Equals("networkAdapterCount", StringComparison.InvariantCultureIgnoreCase))
                 {
                     var value = keyValue[1];
-                    var nvr = value.IntValue();
+                    var adapterCount = value.IntValue();
 
-                    if (nvr < 0 || nvr > settings.Length)
+                    if (adapterCount < 0 || adapterCount > settings.Length)
                     {
                         throw new Exception("Network adapter info returned are invalid");
                     }
 
                     // Create nvr adapters
-                    Configuration.NetworkAdapters = new UnitConfiguration.NetworkAdapter[nvr];
+                    Configuration.NetworkAdapters = new UnitConfiguration.NetworkAdapter[adapterCount];
 
-                    for (int i = 0; i < nvr; i++)
+                    for (int i = 0; i < adapterCount; i++)
                     {
                         Configuration.NetworkAdapters[i] = new UnitConfiguration.NetworkAdapter();
                     }
@@ -817,10 +817,10 @@ namespace GarvoNo
                 var key = keyValue[0];
                 var value = keyValue[1];
 
-                string keyValue2;
+                string indexedValueKey;
                 int index;
 
-                if (ExtractIndexedSetting(key, out keyValue2, out index))
+                if (ExtractIndexedSetting(key, out indexedValueKey, out index))
                 {
                     if (Configuration.NetworkAdapters == null || index < 0 || index >= Configuration.NetworkAdapters.Length)
                     {
@@ -829,7 +829,7 @@ namespace GarvoNo
 
                     var networkAdapter = Configuration.NetworkAdapters[index];
 
-                    switch (keyValue2)
+                    switch (indexedValueKey)
                     {
                         case "ipAddress":
                             networkAdapter.IpAddress = value.Trim(new char[] { '\"' });
@@ -920,17 +920,17 @@ namespace GarvoNo
                 // Check for system information
                 if (key.Equals("nVideoPortCount", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    var nvr = value.IntValue();
+                    var portCount = value.IntValue();
 
-                    if (nvr < 0 || nvr > settings.Length)
+                    if (portCount < 0 || portCount > settings.Length)
                     {
                         throw new Exception("Video Port stats returned are invalid");
                     }
 
                     // Create nvr ports
-                    Configuration.VideoPorts = new UnitConfiguration.VideoPort[nvr];
+                    Configuration.VideoPorts = new UnitConfiguration.VideoPort[portCount];
 
-                    for (int i = 0; i < nvr; i++)
+                    for (int i = 0; i < portCount; i++)
                     {
                         var nvrPort = new UnitConfiguration.VideoPort(m_dispatcherQueue);
                         nvrPort.InputId = i + 1;
@@ -939,10 +939,10 @@ namespace GarvoNo
                 }
                 else
                 {
-                    string keyValue2;
+                    string indexedValueKey;
                     int index;
 
-                    if (ExtractIndexedSetting(key, out keyValue2, out index))
+                    if (ExtractIndexedSetting(key, out indexedValueKey, out index))
                     {
                         if (Configuration.VideoPorts == null || index < 1 || index > Configuration.VideoPorts.Length)
                         {
@@ -952,7 +952,7 @@ namespace GarvoNo
                         var videoPort = Configuration.VideoPorts[index - 1];
                         if (videoPort != null)
                         {
-                            switch (keyValue2)
+                            switch (indexedValueKey)
                             {
                                 case "vpActiveInput":
                                     // Note: do not use s_bActiveInput!
@@ -960,10 +960,10 @@ namespace GarvoNo
                                     break;
                                 case "vpDirection":
                                     // Note: do nor use s_Direction
-                                    var tmp = value.Trim(new char[] { '\"' });
-                                    videoPort.Enabled = !tmp.Equals("DISABLED", StringComparison.InvariantCultureIgnoreCase);
-                                    videoPort.IsInput = tmp.Equals("INPUT", StringComparison.InvariantCultureIgnoreCase);
-                                    videoPort.IsOutput = tmp.Equals("OUTPUT", StringComparison.InvariantCultureIgnoreCase);
+                                    var direction = value.Trim(new char[] { '\"' });
+                                    videoPort.Enabled = !direction.Equals("DISABLED", StringComparison.InvariantCultureIgnoreCase);
+                                    videoPort.IsInput = direction.Equals("INPUT", StringComparison.InvariantCultureIgnoreCase);
+                                    videoPort.IsOutput = direction.Equals("OUTPUT", StringComparison.InvariantCultureIgnoreCase);
                                     break;
                                 case "vpBandwidth":
                                     videoPort.Bandwidth = value.IntValue();
