@@ -33,21 +33,21 @@ namespace GarvoNo.Sdk.Playback
     /// CCR iterator: the caller must keep the list and response message, because results are
     /// appended only after the reply arrives and only when the response is OK.
     /// </summary>
-    public IEnumerator<ITask> GetProtectedSequences(string inputId, int fps, List<Sequence> sequences, ResponseMsg responseMsg)
+    public IEnumerator<ITask> GetProtectedSequences(string inputName, int fps, List<Sequence> sequences, ResponseMsg responseMsg)
     {
       string result = null;
 
       yield return
           new IterativeTask(
               () => ProtocolClient.SendReceiveCommand(
-                  Protocol.GetProtectionQuery(inputId, fps), 
+                  Protocol.GetProtectionQuery(inputName, fps), 
                   s => result = s, 
                   responseMsg));
 
       if (responseMsg.IsOk())
       {
         // Appends to the caller's list, so entries from earlier calls stay in it.
-        sequences.AddRange(ParseProtectedSequenceQueryResponse(result, inputId));
+        sequences.AddRange(ParseProtectedSequenceQueryResponse(result, inputName));
       }
     }
 
@@ -169,15 +169,15 @@ namespace GarvoNo.Sdk.Playback
       // The last group may be cut short, so the trailing size entry and any index past it read as
       // a malformed entry.
       string result = resultIndex < results.Length - 1 ? results[resultIndex] : string.Empty;
-      string[] c = result.Split('=');
-      if (c.Length < 2)
+      string[] parts = result.Split('=');
+      if (parts.Length < 2)
       {
         key = string.Empty;
         value = string.Empty;
         return false;
       }
-      key = c[0];
-      value = c[1];
+      key = parts[0];
+      value = parts[1];
       return true;
     }
 
@@ -312,8 +312,8 @@ namespace GarvoNo.Sdk.Playback
     private static void SetSequenceData(Sequence sequence, string key, string value)
     {
       int separator = key.LastIndexOf('_');
-      string fullKey = key.Substring(separator + 1, key.Length - separator - 1);
-      switch (fullKey)
+      string fieldName = key.Substring(separator + 1, key.Length - separator - 1);
+      switch (fieldName)
       {
         case "DataType":
           sequence.DataType = value.Trim('"');
