@@ -126,9 +126,8 @@ namespace GarvoNo.Sdk.Ptz
                 return false;
             }
 
-            string retVal = parts[1];
             // If that text is not a plain integer, TryParse returns false and sets the value to 0.
-            return Int32.TryParse(retVal, out returnValue);
+            return Int32.TryParse(parts[1], out returnValue);
         }
 
         /// <summary>
@@ -238,10 +237,10 @@ namespace GarvoNo.Sdk.Ptz
             // As in GotoPreset, a missing or non-integer index stores preset 0.
             int presetId = 0;
 
-            ParamValuePair paramGotoPreset;
-            if (ptzParams.TryGetValue(ParameterType.PanTiltPresetCurrentIndex, out paramGotoPreset))
+            ParamValuePair paramSetPreset;
+            if (ptzParams.TryGetValue(ParameterType.PanTiltPresetCurrentIndex, out paramSetPreset))
             {
-                paramGotoPreset.TryGetIntValue(out presetId);
+                paramSetPreset.TryGetIntValue(out presetId);
             }
 
             yield return new IterativeTask(delegate
