@@ -15,7 +15,7 @@ namespace GarvoNo.Sdk
     {
         private static int m_counter = 1;
 
-        private const int BaseListeningPort = 57000;
+        public const int BaseListeningPort = 57000;
         private readonly byte[] m_payloadBuffer = new byte[50000];
         private readonly string m_localInputCachePath;
 
@@ -124,16 +124,16 @@ namespace GarvoNo.Sdk
             try
             {
                 string localInputNameAndPath = string.Empty;
-                string guid;
+                string fileName;
                 bool downloaded = false;
                 try
                 {
-                    guid = string.Format("{0}__{1}_{2}.wavelet", m_startTime.ToString("yyyyMMdd-hhmmss"), m_endTime.ToString("yyyyMMdd-hhmmss"), Guid.NewGuid());
-                    localInputNameAndPath = System.IO.Path.Combine(m_localInputCachePath, guid);
+                    fileName = string.Format("{0}__{1}_{2}.wavelet", m_startTime.ToString("yyyyMMdd-hhmmss"), m_endTime.ToString("yyyyMMdd-hhmmss"), Guid.NewGuid());
+                    localInputNameAndPath = System.IO.Path.Combine(m_localInputCachePath, fileName);
 
                     m_fileStream = File.OpenWrite(localInputNameAndPath);
 
-                    FireOnDebugInfo("DownloadManager {3} setup Start={0} End={1} File={2}", m_startTime.ToString("u"), m_endTime.ToString("u"), guid, m_id);
+                    FireOnDebugInfo("DownloadManager {3} setup Start={0} End={1} File={2}", m_startTime.ToString("u"), m_endTime.ToString("u"), fileName, m_id);
 
                     UnitDriverBase.ResponseMsg resultMsg = new UnitDriverBase.ResponseMsg();
                     resultMsg.ResponseParams = new UnitDriverCommon.ResponseParams();

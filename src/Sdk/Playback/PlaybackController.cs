@@ -54,7 +54,7 @@ namespace GarvoNo.Sdk.Playback
 
         private DateTime m_nextSeekTime;
 
-        private SortedList<int, DownloadCompleted> m_outoforderFile;
+        private SortedList<int, DownloadCompleted> m_outOfOrderFiles;
 
         private int m_sequenceId = 0;
 
@@ -82,7 +82,7 @@ namespace GarvoNo.Sdk.Playback
             m_id = m_counter++;
             m_downloadManagers = new List<DownloadManager>();
 
-            m_outoforderFile = new SortedList<int, DownloadCompleted>();
+            m_outOfOrderFiles = new SortedList<int, DownloadCompleted>();
 
             m_fileStreamManager = new FileStreamManager();
             RegisterDebugCallbacks(m_fileStreamManager);
@@ -149,16 +149,16 @@ namespace GarvoNo.Sdk.Playback
                                 // With more than NbDownloadManager results held, the earliest is
                                 // forced through and the gap before it is skipped, so one lost
                                 // segment cannot stall playback forever.
-                                if (m_outoforderFile.Count > NbDownloadManager)
+                                if (m_outOfOrderFiles.Count > NbDownloadManager)
                                 {
-                                    m_outoforderFile.Add(downloadCompleted.DownloadId, downloadCompleted);
-                                    downloadCompleted = m_outoforderFile.Values[0];
+                                    m_outOfOrderFiles.Add(downloadCompleted.DownloadId, downloadCompleted);
+                                    downloadCompleted = m_outOfOrderFiles.Values[0];
                                     m_waitingDownloadId = downloadCompleted.DownloadId;
-                                    m_outoforderFile.RemoveAt(0);
+                                    m_outOfOrderFiles.RemoveAt(0);
                                 }
 
                                 // Only the next expected id goes to the stream; anything later
-                                // waits in m_outoforderFile.
+                                // waits in m_outOfOrderFiles.
                                 if (downloadCompleted.DownloadId == m_waitingDownloadId)
                                 {
                                     m_fileStreamManager.AddFile(downloadCompleted.File, m_sequenceId);
@@ -176,7 +176,7 @@ namespace GarvoNo.Sdk.Playback
                                     // Drains held results that are now consecutive. Example:
                                     // waiting for 7 with 8, 9 and 11 held sends 8 and 9, then
                                     // stops at 11.
-                                    foreach (var file in m_outoforderFile)
+                                    foreach (var file in m_outOfOrderFiles)
                                     {
                                         if (file.Value.DownloadId != m_waitingDownloadId)
                                         {
@@ -192,12 +192,12 @@ namespace GarvoNo.Sdk.Playback
                                     // while it is being enumerated.
                                     for (int i = 0; i < nbRemoved; i++)
                                     {
-                                        m_outoforderFile.RemoveAt(0);
+                                        m_outOfOrderFiles.RemoveAt(0);
                                     }
                                 }
                                 else
                                 {
-                                    m_outoforderFile.Add(downloadCompleted.DownloadId, downloadCompleted);
+                                    m_outOfOrderFiles.Add(downloadCompleted.DownloadId, downloadCompleted);
                                 }
                             }
                             catch (Exception e)
@@ -296,7 +296,7 @@ namespace GarvoNo.Sdk.Playback
             CleanCache();
             // Downloaders use consecutive ports from this base; only the base is checked for being
             // free.
-            int baseTcpPort = NetworkHelper.GetTcpPort(57000);
+            int baseTcpPort = NetworkHelper.GetTcpPort(DownloadManager.BaseListeningPort);
             int nbDownloadPort = 0;
             while (nbDownloadPort < NbDownloadManager)
             {
@@ -304,9 +304,8 @@ namespace GarvoNo.Sdk.Playback
                 downloadManager.DownloadCompleted += OnDownloadCompleted;
                 RegisterDebugCallbacks(downloadManager);
 
-                ITask connectTask = new IterativeTask(() => downloadManager.Init(serverAddress, responseMsg) );
                 // Downloaders connect one after another, each after the last Init finishes.
-                yield return connectTask;
+                yield return new IterativeTask(() => downloadManager.Init(serverAddress, responseMsg));
 
                 m_downloadManagers.Add(downloadManager);
 
@@ -333,8 +332,7 @@ namespace GarvoNo.Sdk.Playback
 
         public IVideoFrame GetFrame()
         {
-            IVideoFrame frame = m_fileStreamManager.GetFrame();
-            return frame;
+            return m_fileStreamManager.GetFrame();
         }
 
         public void Play()
@@ -365,7 +363,7 @@ namespace GarvoNo.Sdk.Playback
                 }
 
                 m_fileStreamManager.Close();
-                m_outoforderFile.Clear();
+                m_outOfOrderFiles.Clear();
 
                 // A new sequence makes every download in flight stale; they are dropped when they
                 // finish.
@@ -470,7 +468,7 @@ namespace GarvoNo.Sdk.Playback
         private void StartDownload(DownloadManager manager, bool forSeek = false)
         {
             DateTime start = m_nextSeekTime;
-            DateTime end = start.AddSeconds(forSeek ? 10 : 10);
+            DateTime end = start.AddSeconds(10);
             m_nextSeekTime = end;
             manager.Setup(start, end, m_sequenceId, m_nextDownloadId++);
         }
