@@ -11,7 +11,7 @@ namespace GarvoNo.Sdk
         /// <returns>A BCL DateTime with the same value as the given parameter.</returns>
         public static DateTime LongToDateTime(this long value)
         {
-            // The server counts 100-nanosecond units would need no scaling; here one server unit
+            // A server counting 100-nanosecond units would need no scaling; here one server unit
             // is 10 ticks (one microsecond), so 1,000,000 becomes one second after the base time.
             return BaseTime.AddTicks(value * 10);
         }
